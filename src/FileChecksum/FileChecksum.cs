@@ -1,0 +1,300 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.ExceptionServices;
+using System.Xml.Serialization;
+using System.Diagnostics.CodeAnalysis;
+using Microsoft.Win32;
+using System.Management.Automation;
+
+namespace FileChecksum {
+  using pState = System.IntPtr;
+
+  /*
+  --------------
+  Classes
+  --------------
+  */
+
+  /*
+    Checksum
+    */
+  public class ChecksumData : IDisposable {
+    /// <summary>
+    /// This is a raw pointer to a native State block owned by this object. A zero pointer means
+    /// there is nothing to free.
+    /// </summary>
+    internal pState m_pState;
+    public ChecksumData(pState p_pState) { m_pState = p_pState; }
+    // ---------------------------------
+    void clear() { }
+
+    /// <summary>
+    /// This tears down the native state first and then releases its memory, passing the block size
+    /// of 96 bytes. The order matters because the block is gone after the delete call. A null
+    /// pointer skips both steps.
+    /// </summary>
+    unsafe void dispose() {
+      State* s = (State*)(m_pState).ToPointer();
+      if (s != null) {
+        Module1.jv(s);
+        Module1.delete((void*)s, 96ul);
+      }
+    }
+
+    /// <summary>
+    /// This attribute lets corrupted-state exceptions thrown by the native teardown reach this
+    /// method rather than bypassing it.
+    /// </summary>
+    [HandleProcessCorruptedStateExceptions]
+    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
+      // Native state is released only on the path where disposing is false. The call from
+      // Dispose() passes true, so that path does not reach dispose().
+      if (!disposing) {
+        dispose();
+      }
+    }
+
+    /// <summary>
+    /// This suppresses finalization after disposal, so the finalizer queue does not process this
+    /// object a second time.
+    /// </summary>
+    public void Dispose() {
+      Dispose(true);
+      GC.SuppressFinalize(this);
+    }
+  } // ChecksumData
+
+  /// <summary>
+  /// The cmdlet is invoked as Calculate-Checksum. It collects the paths and options below, and its
+  /// output is typed as ChecksumData.
+  /// </summary>
+  [Cmdlet("Calculate", "Checksum")]
+  [OutputType(typeof(ChecksumData))]
+  public  class CalculateChecksum : PSCmdlet {
+    /// <summary>
+    /// Null until PowerShell binds the mandatory Path parameter.
+    /// </summary>
+    private string[] astrPath = null;
+    private SwitchParameter bSystem = new SwitchParameter(false);
+    private SwitchParameter bHidden = new SwitchParameter(false);
+    private ChecksumType  cChecksumType = ChecksumType.md5;
+
+    /// <summary>
+    /// ValueFromRemainingArguments lets unnamed trailing arguments bind here as extra paths.
+    /// </summary>
+    [Parameter(Position=0,Mandatory=true,ValueFromPipeline=true,ValueFromRemainingArguments=true)]
+    public string[] Path {
+      get { return(astrPath); }
+      set { astrPath = value; }
+    }
+
+    /// <summary>
+    /// Both switches default to off, so items flagged System or Hidden are left out unless the
+    /// caller asks for them.
+    /// </summary>
+    [Parameter(ValueFromPipeline=true,ValueFromPipelineByPropertyName=true)]
+    public SwitchParameter System {
+      get { return(bSystem); }
+      set { bSystem = value; }
+    }
+
+    [Parameter(ValueFromPipeline=true,ValueFromPipelineByPropertyName=true)]
+    public SwitchParameter Hidden {
+      get { return(bHidden); }
+      set { bHidden = value; }
+    }
+
+    /// <summary>
+    /// MD5 is used when Type is not given.
+    /// </summary>
+    [Parameter(ValueFromPipeline=true,ValueFromPipelineByPropertyName=true)]
+    public ChecksumType Type {
+      get { return(cChecksumType); }
+      set { cChecksumType = value; }
+    }
+  } // CalculateChecksum
+
+  /*
+    Data
+    */
+  public class ChecksumItem {
+    /// <summary>
+    /// One record per file in a checksum set. Checksum holds the hash as 32-bit words.
+    /// </summary>
+    public string         Path;
+    public UInt64         Size;
+    /// <summary>
+    /// The hash type is stored as a single character, not as the ChecksumType enum.
+    /// </summary>
+    public char           ChecksumType;
+    public UInt64         TimeCreated;
+    public UInt64         TimeModified;
+    public UInt32[]       Checksum;
+
+    public ChecksumItem() { }
+  } // ChecksumItem
+
+  [Cmdlet("Print", "Data")]
+  [OutputType(typeof(string))]
+  public class PrintData : PSCmdlet {
+    /// <summary>
+    /// The native fields below start out null. The typed Data value is what PowerShell binds.
+    /// </summary>
+    private ChecksumData pData = null;
+    private unsafe State* pState = null;
+    private unsafe char* strPath = null;
+
+    [ValidateNotNullOrEmpty]
+    [Parameter(Position=0,Mandatory=true,ValueFromPipeline=true,ValueFromPipelineByPropertyName=true)]
+    public ChecksumData Data {
+      get { return(pData); }
+      set { pData = value; }
+    }
+  } // PrintData
+
+  [OutputType(typeof(int))]
+  [Cmdlet("Store", "Data")]
+  public class StoreData : PSCmdlet {
+    /// <summary>
+    /// Data and Path are both mandatory and must be non-empty. PowerShell rejects null or empty
+    /// values before the cmdlet body runs.
+    /// </summary>
+    private ChecksumData pData = null;
+    private String strPath = null;
+    private unsafe State* pState = null;
+
+    [Parameter(Position=0,Mandatory=true,ValueFromPipeline=true,ValueFromPipelineByPropertyName=true)]
+    [ValidateNotNullOrEmpty]
+    public ChecksumData Data {
+      get { return(pData); }
+      set { pData = value; }
+    }
+
+    /// <summary>
+    /// Position 1 lets the call be written as Store-Data $data file.
+    /// </summary>
+    [Parameter(Position=1,Mandatory=true,ValueFromPipeline=true,ValueFromPipelineByPropertyName=true)]
+    [ValidateNotNullOrEmpty]
+    public String Path {
+      get { return(strPath); }
+      set { strPath = value; }
+    }
+  } // StoreData
+
+  [Cmdlet("Load", "Data")]
+  [OutputType(typeof(ChecksumData))]
+  public class LoadData : PSCmdlet {
+    private string strPath = null;
+    private unsafe State* pState = null;
+
+    [ValidateNotNullOrEmpty]
+    [Parameter(Position=0,Mandatory=true,ValueFromPipeline=true,ValueFromPipelineByPropertyName=true)]
+    public string Path {
+      get { return(strPath); }
+      set { strPath = value; }
+    }
+  } // LoadData
+
+  [Cmdlet("Get", "Items")]
+  [OutputType(typeof(ChecksumItem[]))]
+  public class GetItems : PSCmdlet {
+    private ChecksumData pData = null;
+    private unsafe State* pState = null;
+    private unsafe char* strPath = null;
+
+    [ValidateNotNullOrEmpty]
+    [Parameter(Position=0,Mandatory=true,ValueFromPipeline=true,ValueFromPipelineByPropertyName=true)]
+    public ChecksumData Data {
+      get { return(pData); }
+      set { pData = value; }
+    }
+  } // GetItems
+
+  [OutputType(typeof(string))]
+  [Cmdlet("Print", "Items")]
+  public class PrintItems : PSCmdlet {
+    private ChecksumItem[] aItems = null;
+
+    [Parameter(Position=0,Mandatory=true,ValueFromPipeline=true,ValueFromPipelineByPropertyName=true)]
+    [ValidateNotNullOrEmpty]
+    public ChecksumItem[] Items {
+      get { return(aItems); }
+      set { aItems = value; }
+    }
+  } // PrintItems
+
+  /*
+    Compare
+    */
+  public class DifferenceItem {
+    /// <summary>
+    /// Type is one of '*', '+' or '-', as PrintDifferences interprets them below.
+    /// </summary>
+    public string       Path;
+    public char         Type;
+
+    public DifferenceItem() { }
+  } // DifferenceItem
+
+  [Cmdlet("Compare", "Data")]
+  [OutputType(typeof(DifferenceItem[]))]
+  public class CompareData : PSCmdlet {
+    /// <summary>
+    /// Data1 is the source set and Data2 is the target set. New and missing are judged from source
+    /// to target.
+    /// </summary>
+    private ChecksumData pData1 = null;     // Quelle
+    private ChecksumData pData2 = null;     // Ziel
+    private unsafe State* pState1 = null;
+    private unsafe State* pState2 = null;
+    private unsafe char* strPath1 = null;
+    private unsafe char* strPath2 = null;
+
+    /// <summary>
+    /// Neither parameter is positional, so both must be named on the command line.
+    /// </summary>
+    [ValidateNotNullOrEmpty]
+    [Parameter(Mandatory=true,ValueFromPipeline=true,ValueFromPipelineByPropertyName=true)]
+    public ChecksumData Data1 {
+      get { return(pData1); }
+      set { pData1 = value; }
+    }
+
+    [ValidateNotNullOrEmpty]
+    [Parameter(Mandatory=true,ValueFromPipeline=true,ValueFromPipelineByPropertyName=true)]
+    public ChecksumData Data2 {
+      get { return(pData2); }
+      set { pData2 = value; }
+    }
+  } // CompareData
+
+  [OutputType(typeof(string))]
+  [Cmdlet("Print", "Differences")]
+  public class PrintDifferences : PSCmdlet {
+    private DifferenceItem[] aItems = null;
+
+    [ValidateNotNullOrEmpty]
+    [Parameter(Position=0,Mandatory=true,ValueFromPipeline=true,ValueFromPipelineByPropertyName=true)]
+    public DifferenceItem[] Items {
+      get { return(aItems); }
+      set { aItems = value; }
+    }
+
+    /// <summary>
+    /// Each difference is written as the path plus a German label: '*' changed, '+' new, '-'
+    /// missing. Any other Type character writes nothing.
+    /// </summary>
+    protected override void  ProcessRecord() {
+      foreach(var d in aItems) {
+        switch (d.Type) {
+          case '*': WriteObject(d.Path + "\n   -> verändertes Element\n"); break;
+          case '+': WriteObject(d.Path + "\n   -> neues Element\n"); break;
+          case '-': WriteObject(d.Path + "\n   -> fehlendes Element\n"); break;
+          }
+        }
+      }
+  } // PrintDifferences
+}
