@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Runtime.ConstrainedExecution;
 using System.Xml.Serialization;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Win32;
+using FileChecksum;
 
 [StructLayout(LayoutKind.Sequential, Size = 36, CharSet = CharSet.Unicode)]
 [UnsafeValueType]
@@ -450,3 +452,18 @@ unsafe struct _lldiv_t
 {
     internal long raw;   // Offset:0, SizeConst:0
 } // _lldiv_t
+
+/// <summary>
+/// The 96-byte native block behind a checksum set, reached by pointer only. Its records, the
+/// ChecksumItem objects, are held by a GCHandle kept here as an IntPtr; Module1.jv frees it.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Size = 96)]
+unsafe struct State
+{
+  internal IntPtr hItems;  // Offset:0, GCHandle of the List<ChecksumItem>
+
+  internal List<ChecksumItem> Items {
+    get { return((List<ChecksumItem>)GCHandle.FromIntPtr(hItems).Target); }
+    set { hItems = GCHandle.ToIntPtr(GCHandle.Alloc(value)); }
+  }
+} // State

@@ -1,9 +1,12 @@
 using System;
+using System.Buffers.Binary;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Runtime.ConstrainedExecution;
 using System.Runtime.ExceptionServices;
+using System.Security.Cryptography;
 using System.Xml.Serialization;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Win32;
@@ -34,13 +37,14 @@ namespace FileChecksum {
     /// <summary>
     /// This tears down the native state first and then releases its memory, passing the block size
     /// of 96 bytes. The order matters because the block is gone after the delete call. A null
-    /// pointer skips both steps.
+    /// pointer skips both steps, and the pointer is zeroed once freed, so a second call frees nothing.
     /// </summary>
     unsafe void dispose() {
       State* s = (State*)(m_pState).ToPointer();
       if (s != null) {
         Module1.jv(s);
         Module1.delete((void*)s, 96ul);
+        m_pState = pState.Zero;
       }
     }
 
@@ -50,11 +54,12 @@ namespace FileChecksum {
     /// </summary>
     [HandleProcessCorruptedStateExceptions]
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
-      // Native state is released only on the path where disposing is false. The call from
-      // Dispose() passes true, so that path does not reach dispose().
-      if (!disposing) {
-        dispose();
-      }
+      // Native state is released on both paths: from Dispose() and from the finalizer.
+      dispose();
+    }
+
+    ~ChecksumData() {
+      Dispose(false);
     }
 
     /// <summary>
@@ -66,6 +71,10 @@ namespace FileChecksum {
       GC.SuppressFinalize(this);
     }
   } // ChecksumData
+
+  public enum ChecksumType {
+    md5 = 'm'    // the value is the char that a record stores for its type
+  } // ChecksumType
 
   /// <summary>
   /// The cmdlet is invoked as Calculate-Checksum. It collects the paths and options below, and its
@@ -81,6 +90,7 @@ namespace FileChecksum {
     private SwitchParameter bSystem = new SwitchParameter(false);
     private SwitchParameter bHidden = new SwitchParameter(false);
     private ChecksumType  cChecksumType = ChecksumType.md5;
+    private List<ChecksumItem> aItems = new List<ChecksumItem>();
 
     /// <summary>
     /// ValueFromRemainingArguments lets unnamed trailing arguments bind here as extra paths.
@@ -114,6 +124,56 @@ namespace FileChecksum {
     public ChecksumType Type {
       get { return(cChecksumType); }
       set { cChecksumType = value; }
+    }
+
+    /// <summary>
+    /// Each path, a file or a folder with all its subfolders, adds one record per file. Below a
+    /// folder the record's path is relative to it; a file given directly keeps the path as given.
+    /// </summary>
+    protected override void ProcessRecord() {
+      var options = new EnumerationOptions { RecurseSubdirectories = true,
+        AttributesToSkip = (bHidden ? 0 : FileAttributes.Hidden) | (bSystem ? 0 : FileAttributes.System) };
+      foreach (string strPath in astrPath) {
+        string strFull = GetUnresolvedProviderPathFromPSPath(strPath);
+        if (Directory.Exists(strFull)) {
+          foreach (FileInfo f in new DirectoryInfo(strFull).EnumerateFiles("*", options)) {
+            aItems.Add(Checksum(f, global::System.IO.Path.GetRelativePath(strFull, f.FullName)));
+          }
+        } else {
+          aItems.Add(Checksum(new FileInfo(strFull), strPath));
+        }
+      }
+    }
+
+    /// <summary>
+    /// One call writes one set with the records of all its paths.
+    /// </summary>
+    protected override unsafe void EndProcessing() {
+      State* s = (State*)Module1.@new(96ul);
+      s->Items = aItems;
+      WriteObject(new ChecksumData((pState)s));
+    }
+
+    /// <summary>
+    /// The times are Windows file times; the MD5 digest is kept as four words read big-endian, so
+    /// that their hex digits in order give the digest as md5sum prints it.
+    /// </summary>
+    private ChecksumItem Checksum(FileInfo f, string strPath) {
+      byte[] abHash;
+      using (FileStream fs = f.OpenRead()) {
+        abHash = MD5.HashData(fs);
+      }
+      var d = new ChecksumItem();
+      d.Path = strPath;
+      d.Size = (UInt64)f.Length;
+      d.ChecksumType = (char)cChecksumType;
+      d.TimeCreated = (UInt64)f.CreationTimeUtc.ToFileTimeUtc();
+      d.TimeModified = (UInt64)f.LastWriteTimeUtc.ToFileTimeUtc();
+      d.Checksum = new UInt32[abHash.Length / 4];
+      for (int i = 0; i < d.Checksum.Length; i++) {
+        d.Checksum[i] = BinaryPrimitives.ReadUInt32BigEndian(abHash.AsSpan(4 * i));
+      }
+      return(d);
     }
   } // CalculateChecksum
 
@@ -152,6 +212,23 @@ namespace FileChecksum {
     public ChecksumData Data {
       get { return(pData); }
       set { pData = value; }
+    }
+
+    protected override unsafe void ProcessRecord() {
+      pState = (State*)pData.m_pState.ToPointer();
+      foreach (ChecksumItem d in pState->Items) {
+        WriteObject(Text(d));
+      }
+    }
+
+    /// <summary>
+    /// A record as text, in the layout of PrintDifferences. Print-Items writes records the same way.
+    /// </summary>
+    internal static string Text(ChecksumItem d) {
+      return(d.Path + "\n   -> Größe " + d.Size + " Bytes, Typ " + d.ChecksumType
+        + ", erstellt " + DateTime.FromFileTime((long)d.TimeCreated).ToString("dd.MM.yyyy HH:mm:ss")
+        + ", geändert " + DateTime.FromFileTime((long)d.TimeModified).ToString("dd.MM.yyyy HH:mm:ss")
+        + ", Prüfsumme " + string.Concat(Array.ConvertAll(d.Checksum, w => w.ToString("x8"))) + "\n");
     }
   } // PrintData
 

@@ -1,0 +1,79 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Management.Automation;
+using FileChecksum;
+using Xunit;
+
+namespace FileChecksum.Tests {
+  /// <summary>
+  /// Runs the cmdlets in a runspace that imported the built module, on a tree in a temporary folder
+  /// that is the runspace's current location: a.txt ("hello") and sub/b.txt ("world").
+  /// </summary>
+  public class CmdletTests : IDisposable {
+    private readonly string strDir = Directory.CreateTempSubdirectory("FileChecksum").FullName;
+    private readonly PowerShell ps = PowerShell.Create();
+    private static readonly string strB = System.IO.Path.Combine("sub", "b.txt");
+
+    public CmdletTests() {
+      Write("a.txt", "hello");
+      Write(strB, "world");
+      Run("Import-Module '" + typeof(ChecksumData).Assembly.Location + "'; Set-Location '" + strDir + "'");
+    }
+
+    public void Dispose() {
+      ps.Dispose();
+      Directory.Delete(strDir, true);
+    }
+
+    private void Write(string strName, string strText) {
+      string strFull = System.IO.Path.Combine(strDir, strName);
+      Directory.CreateDirectory(System.IO.Path.GetDirectoryName(strFull));
+      File.WriteAllText(strFull, strText);
+    }
+
+    private object[] Run(string strScript) {
+      ps.Commands.Clear();
+      ps.AddScript(strScript);
+      return(ps.Invoke().Select(o => o.BaseObject).ToArray());
+    }
+
+    private string[] Paths(string strScript) {
+      return(Run(strScript + " | Print-Data").Cast<string>().Select(s => s.Split('\n')[0]).OrderBy(p => p).ToArray());
+    }
+
+    [Fact]
+    public void CalculateChecksumPipedToPrintDataShowsEachFile() {
+      string[] astrText = Run("Calculate-Checksum " + strDir + " | Print-Data").Cast<string>().ToArray();
+      string strTime = File.GetLastWriteTime(System.IO.Path.Combine(strDir, "a.txt")).ToString("dd.MM.yyyy HH:mm:ss");
+      Assert.Equal(2, astrText.Length);
+      Assert.Contains("a.txt\n   -> Größe 5 Bytes, Typ m, erstellt ", astrText[0]);
+      Assert.Contains(", geändert " + strTime + ", Prüfsumme 5d41402abc4b2a76b9719d911017c592\n", astrText[0]);
+      Assert.StartsWith(strB + "\n   -> ", astrText[1]);
+      Assert.EndsWith("Prüfsumme 7d793037a0760186574b0282f2f435e7\n", astrText[1]);
+    }
+
+    [Fact]
+    public void HiddenItemsStayOutUnlessHidden() {
+      Write(".h.txt", "x");
+      Write(System.IO.Path.Combine(".hid", "c.txt"), "x");
+      Assert.Equal(new[] { "a.txt", strB }, Paths("Calculate-Checksum ."));
+      Assert.Equal(new[] { ".h.txt", System.IO.Path.Combine(".hid", "c.txt"), "a.txt", strB },
+        Paths("Calculate-Checksum . -Hidden"));
+    }
+
+    [Fact]
+    public void PathsAreTakenFromTheLocationAndAFileKeepsItsPath() {
+      Assert.Equal(new[] { "a.txt", "b.txt" }, Paths("Calculate-Checksum a.txt sub"));
+    }
+
+    [Fact]
+    public void DisposeReleasesTheStateOnce() {
+      var d = (ChecksumData)Run("Calculate-Checksum .")[0];
+      d.Dispose();
+      Assert.Equal(IntPtr.Zero, d.m_pState);
+      d.Dispose();
+    }
+
+  } // CmdletTests
+}
