@@ -259,6 +259,29 @@ namespace FileChecksum {
       get { return(strPath); }
       set { strPath = value; }
     }
+
+    /// <summary>
+    /// The file holds the number of records, then each record's fields in turn.
+    /// </summary>
+    protected override unsafe void ProcessRecord() {
+      pState = (State*)pData.m_pState.ToPointer();
+      List<ChecksumItem> aItems = pState->Items;
+      using (var w = new BinaryWriter(File.Create(GetUnresolvedProviderPathFromPSPath(strPath)))) {
+        w.Write(aItems.Count);
+        foreach (ChecksumItem d in aItems) {
+          w.Write(d.Path);
+          w.Write(d.Size);
+          w.Write(d.ChecksumType);
+          w.Write(d.TimeCreated);
+          w.Write(d.TimeModified);
+          w.Write(d.Checksum.Length);
+          foreach (UInt32 u in d.Checksum) {
+            w.Write(u);
+          }
+        }
+      }
+      WriteObject(aItems.Count);
+    }
   } // StoreData
 
   [Cmdlet("Load", "Data")]
@@ -272,6 +295,36 @@ namespace FileChecksum {
     public string Path {
       get { return(strPath); }
       set { strPath = value; }
+    }
+
+    /// <summary>
+    /// Reads a file that Store-Data wrote. A file that can't be read is a non-terminating error.
+    /// </summary>
+    protected override unsafe void ProcessRecord() {
+      var aItems = new List<ChecksumItem>();
+      try {
+        using (var r = new BinaryReader(File.OpenRead(GetUnresolvedProviderPathFromPSPath(strPath)))) {
+          for (int n = r.ReadInt32(); n > 0; n--) {
+            var d = new ChecksumItem();
+            d.Path = r.ReadString();
+            d.Size = r.ReadUInt64();
+            d.ChecksumType = r.ReadChar();
+            d.TimeCreated = r.ReadUInt64();
+            d.TimeModified = r.ReadUInt64();
+            d.Checksum = new UInt32[r.ReadInt32()];
+            for (int i = 0; i < d.Checksum.Length; i++) {
+              d.Checksum[i] = r.ReadUInt32();
+            }
+            aItems.Add(d);
+          }
+        }
+      } catch (IOException e) {
+        WriteError(new ErrorRecord(e, "LoadData", ErrorCategory.ReadError, strPath));
+        return;
+      }
+      pState = (State*)Module1.@new(96ul);
+      pState->Items = aItems;
+      WriteObject(new ChecksumData((IntPtr)pState));
     }
   } // LoadData
 
@@ -288,6 +341,11 @@ namespace FileChecksum {
       get { return(pData); }
       set { pData = value; }
     }
+
+    protected override unsafe void ProcessRecord() {
+      pState = (State*)pData.m_pState.ToPointer();
+      WriteObject(pState->Items, true);
+    }
   } // GetItems
 
   [OutputType(typeof(string))]
@@ -300,6 +358,12 @@ namespace FileChecksum {
     public ChecksumItem[] Items {
       get { return(aItems); }
       set { aItems = value; }
+    }
+
+    protected override void ProcessRecord() {
+      foreach (ChecksumItem d in aItems) {
+        WriteObject(PrintData.Text(d));
+      }
     }
   } // PrintItems
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Management.Automation;
+using System.Runtime.CompilerServices;
 using FileChecksum;
 using Xunit;
 
@@ -73,6 +74,45 @@ namespace FileChecksum.Tests {
       d.Dispose();
       Assert.Equal(IntPtr.Zero, d.m_pState);
       d.Dispose();
+    }
+
+    /// <summary>
+    /// The runspace holds a pipeline's objects until the next one runs.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private WeakReference DropASet() {
+      var w = new WeakReference(Run("Calculate-Checksum . | Get-Items")[0]);
+      Run("$null = 0");
+      return(w);
+    }
+
+    [Fact]
+    public void TheFinalizerReleasesTheRecordsOfASetNeverDisposed() {
+      WeakReference w = DropASet();
+      GC.Collect();
+      GC.WaitForPendingFinalizers();
+      GC.Collect();
+      Assert.False(w.IsAlive);
+    }
+
+    [Fact]
+    public void GetItemsPipedToPrintItemsPrintsWhatPrintDataPrints() {
+      Run("$d = Calculate-Checksum .");
+      Assert.Equal(Run("Print-Data $d"), Run("Get-Items $d | Print-Items"));
+    }
+
+    [Fact]
+    public void StoreDataThenLoadDataGivesEveryFieldBack() {
+      Run("$d = Calculate-Checksum .");
+      Assert.Equal(new object[] { 2 }, Run("Store-Data $d sums.dat"));
+      Assert.True(File.Exists(System.IO.Path.Combine(strDir, "sums.dat")));
+      Assert.Equivalent(Run("Get-Items $d"), Run("Get-Items (Load-Data sums.dat)"), true);
+    }
+
+    [Fact]
+    public void LoadDataOfAMissingFileIsAnErrorAndTheShellGoesOn() {
+      Assert.Equal(new object[] { "goes on" }, Run("Load-Data nope.dat; 'goes on'"));
+      Assert.Contains("nope.dat", Assert.Single(ps.Streams.Error).Exception.Message);
     }
 
   } // CmdletTests
