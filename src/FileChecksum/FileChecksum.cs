@@ -410,6 +410,34 @@ namespace FileChecksum {
       get { return(pData2); }
       set { pData2 = value; }
     }
+
+    /// <summary>
+    /// Records are matched by Path: '*' for a changed checksum and '-' for a missing path, in the
+    /// source's order, then '+' for each path that only the target holds.
+    /// </summary>
+    protected override unsafe void ProcessRecord() {
+      pState1 = (State*)pData1.m_pState.ToPointer();
+      pState2 = (State*)pData2.m_pState.ToPointer();
+      var target = new Dictionary<string, ChecksumItem>();
+      foreach (ChecksumItem d in pState2->Items) {
+        target[d.Path] = d;
+      }
+      var source = new HashSet<string>();
+      foreach (ChecksumItem d in pState1->Items) {
+        source.Add(d.Path);
+        ChecksumItem t;
+        if (!target.TryGetValue(d.Path, out t)) {
+          WriteObject(new DifferenceItem { Path = d.Path, Type = '-' });
+        } else if (!d.Checksum.AsSpan().SequenceEqual(t.Checksum)) {
+          WriteObject(new DifferenceItem { Path = d.Path, Type = '*' });
+        }
+      }
+      foreach (ChecksumItem d in pState2->Items) {
+        if (!source.Contains(d.Path)) {
+          WriteObject(new DifferenceItem { Path = d.Path, Type = '+' });
+        }
+      }
+    }
   } // CompareData
 
   [OutputType(typeof(string))]

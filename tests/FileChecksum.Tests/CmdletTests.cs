@@ -115,5 +115,22 @@ namespace FileChecksum.Tests {
       Assert.Contains("nope.dat", Assert.Single(ps.Streams.Error).Exception.Message);
     }
 
+    [Fact]
+    public void CompareDataFindsChangedMissingAndNewPaths() {
+      Run("$a = Calculate-Checksum .");
+      Write("a.txt", "HELLO");
+      File.Delete(System.IO.Path.Combine(strDir, strB));
+      Write("c.txt", "new");
+      var aDiff = Run("$b = Calculate-Checksum .; Compare-Data -Data1 $a -Data2 $b").Cast<DifferenceItem>();
+      Assert.Equal(new[] { "*a.txt", "-" + strB, "+c.txt" }, aDiff.Select(d => d.Type + d.Path));
+      Assert.Equal(new object[] { "a.txt\n   -> verändertes Element\n", strB + "\n   -> fehlendes Element\n",
+        "c.txt\n   -> neues Element\n" }, Run("Compare-Data -Data1 $a -Data2 $b | Print-Differences"));
+    }
+
+    [Fact]
+    public void CompareDataOfASetWithItselfGivesNothing() {
+      Assert.Empty(Run("$a = Calculate-Checksum .; Compare-Data -Data1 $a -Data2 $a | Print-Differences"));
+      Assert.False(ps.HadErrors);
+    }
   } // CmdletTests
 }
