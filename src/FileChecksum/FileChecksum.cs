@@ -298,29 +298,24 @@ namespace FileChecksum {
     }
 
     /// <summary>
-    /// Reads a file that Store-Data wrote. A file that can't be read is a non-terminating error.
+    /// Reads a file that Store-Data wrote.
     /// </summary>
     protected override unsafe void ProcessRecord() {
       var aItems = new List<ChecksumItem>();
-      try {
-        using (var r = new BinaryReader(File.OpenRead(GetUnresolvedProviderPathFromPSPath(strPath)))) {
-          for (int n = r.ReadInt32(); n > 0; n--) {
-            var d = new ChecksumItem();
-            d.Path = r.ReadString();
-            d.Size = r.ReadUInt64();
-            d.ChecksumType = r.ReadChar();
-            d.TimeCreated = r.ReadUInt64();
-            d.TimeModified = r.ReadUInt64();
-            d.Checksum = new UInt32[r.ReadInt32()];
-            for (int i = 0; i < d.Checksum.Length; i++) {
-              d.Checksum[i] = r.ReadUInt32();
-            }
-            aItems.Add(d);
+      using (var r = new BinaryReader(File.OpenRead(GetUnresolvedProviderPathFromPSPath(strPath)))) {
+        for (int n = r.ReadInt32(); n > 0; n--) {
+          var d = new ChecksumItem();
+          d.Path = r.ReadString();
+          d.Size = r.ReadUInt64();
+          d.ChecksumType = r.ReadChar();
+          d.TimeCreated = r.ReadUInt64();
+          d.TimeModified = r.ReadUInt64();
+          d.Checksum = new UInt32[r.ReadInt32()];
+          for (int i = 0; i < d.Checksum.Length; i++) {
+            d.Checksum[i] = r.ReadUInt32();
           }
+          aItems.Add(d);
         }
-      } catch (IOException e) {
-        WriteError(new ErrorRecord(e, "LoadData", ErrorCategory.ReadError, strPath));
-        return;
       }
       pState = (State*)Module1.@new(96ul);
       pState->Items = aItems;
