@@ -17,7 +17,7 @@ internal static unsafe class Module1 {
   /// <summary>
   /// Releases what the State holds: the handle of its records.
   /// </summary>
-  internal static void jv(State* s) {
+  internal static void DestroyState(State* s) {
     if (s->hItems != IntPtr.Zero) {
       GCHandle.FromIntPtr(s->hItems).Free();
       s->hItems = IntPtr.Zero;

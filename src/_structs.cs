@@ -455,7 +455,7 @@ unsafe struct _lldiv_t
 
 /// <summary>
 /// The 96-byte native block behind a checksum set, reached by pointer only. Its records, the
-/// ChecksumItem objects, are held by a GCHandle kept here as an IntPtr; Module1.jv frees it.
+/// ChecksumItem objects, are held by a GCHandle kept here as an IntPtr; Module1.DestroyState frees it.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 96)]
 unsafe struct State

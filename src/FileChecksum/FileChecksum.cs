@@ -42,7 +42,7 @@ namespace FileChecksum {
     unsafe void dispose() {
       State* s = (State*)(m_pState).ToPointer();
       if (s != null) {
-        Module1.jv(s);
+        Module1.DestroyState(s);
         Module1.delete((void*)s, 96ul);
         m_pState = pState.Zero;
       }
