@@ -9,7 +9,7 @@ using System.Threading;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Win32;
 
-namespace b {
+namespace CrtImplementationDetails {
   /// <summary>
   /// A process-wide stack of cleanup handlers. They run when the AppDomain unloads or the process
   /// exits.
