@@ -40,10 +40,10 @@ namespace FileChecksum {
     /// pointer skips both steps, and the pointer is zeroed once freed, so a second call frees nothing.
     /// </summary>
     unsafe void dispose() {
-      State* s = (State*)(m_pState).ToPointer();
+      State* s = (State*)m_pState.ToPointer();
       if (s != null) {
         Module1.DestroyState(s);
-        Module1.delete((void*)s, 96ul);
+        Module1.delete(s, (ulong)sizeof(State));
         m_pState = pState.Zero;
       }
     }
@@ -149,7 +149,7 @@ namespace FileChecksum {
     /// One call writes one set with the records of all its paths.
     /// </summary>
     protected override unsafe void EndProcessing() {
-      State* s = (State*)Module1.@new(96ul);
+      State* s = (State*)Module1.@new((ulong)sizeof(State));
       s->Items = aItems;
       WriteObject(new ChecksumData((pState)s));
     }
@@ -317,7 +317,7 @@ namespace FileChecksum {
           aItems.Add(d);
         }
       }
-      pState = (State*)Module1.@new(96ul);
+      pState = (State*)Module1.@new((ulong)sizeof(State));
       pState->Items = aItems;
       WriteObject(new ChecksumData((IntPtr)pState));
     }
